@@ -723,7 +723,20 @@ EXAMPLE:
         /// <returns>true if the conenction can be opened</returns>
         bool TestConnection()
         {
-            return true;
+            try
+            {
+                using (DbCommand cmd = LoaderDataSetTableAdapterFactory.CreateCommand(_connectionString, string.Empty, _db))
+                using (DbConnection connection = cmd.Connection)
+                {
+                    connection.Open();
+                    connection.Close();
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>

@@ -18,7 +18,6 @@ namespace BrariVan.Tool.GridViewLoaderTool.LoaderDataSetTableAdapters
             switch (db.ToLower())
             {
                 case "sql":
-                // "sqlserver" is accepted here but not by CreateCommand, which takes only "sql".
                 case "sqlserver":
                     tableAdapter = new SqlGridViewTableAdapter();
                     break;
@@ -38,6 +37,7 @@ namespace BrariVan.Tool.GridViewLoaderTool.LoaderDataSetTableAdapters
             switch (db.ToLower())
             {
                 case "sql":
+                case "sqlserver":
                     // The command owns a new, unopened connection; the caller must open and
                     // dispose it.
                     command = new SqlCommand(cmdText, new SqlConnection(connectionString));
