@@ -505,6 +505,9 @@ EXAMPLE:
                         break;
                     }
                 }
+                // Decompressing marked the rows Modified; they stand as read, so an import can
+                // tell the rows it leaves Unchanged.
+                table.AcceptChanges();
             }
             catch (Exception e)
             {
