@@ -264,11 +264,20 @@ class Session
         }
         pos += 2;
         List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-        while (pos < message.Length)
+        try
         {
-            string name = Encoding.Unicode.GetString(message, pos + 1, message[pos] * 2);
-            pos += 1 + message[pos] * 2 + 1;
-            parameters.Add(new KeyValuePair<string, object>(name, ReadValue(message, ref pos)));
+            while (pos < message.Length)
+            {
+                string name = Encoding.Unicode.GetString(message, pos + 1, message[pos] * 2);
+                pos += 1 + message[pos] * 2 + 1;
+                parameters.Add(new KeyValuePair<string, object>(name, ReadValue(message, ref pos)));
+            }
+        }
+        catch (NotSupportedException e)
+        {
+            WriteError(w, 50000, e.Message);
+            WriteDone(w, DoneProc, DoneError, 0, 0);
+            return;
         }
         if (procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) && parameters.Count > 0)
         {
