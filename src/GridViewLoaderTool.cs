@@ -285,17 +285,17 @@ EXAMPLE:
                     ReportMissingParam(FileParam);
                     return false;
                 }
-                if (IsEmpty(_connectionString))
-                {
-                    ReportMissingParam(ConnStringParam);
-                    return false;
-                }
+            }
+            if (IsEmpty(_connectionString))
+            {
+                ReportMissingParam(ConnStringParam);
+                return false;
+            }
             
-                if(IsEmpty(_db))
-                {
-                    ReportMissingParam(DBParam);
-                    return false;
-                }
+            if(IsEmpty(_db))
+            {
+                ReportMissingParam(DBParam);
+                return false;
             }
             return true;
         }
@@ -491,8 +491,8 @@ EXAMPLE:
                 LoaderDataSetTableAdapter ta = LoaderDataSetTableAdapterFactory.CreateTableAdapter(_connectionString, _db);
                 ta.Fill(ds.GridView);
                 // Layouts come back compressed and are decompressed here, so the dataset and the
-                // exported XML hold plain text. The first row that throws FormatException ends the
-                // loop, leaving that row and all later rows as stored.
+                // exported XML hold plain text. A row that throws FormatException is not compressed
+                // and stays as stored.
                 DataTable table = ds.Tables[0];
                 foreach (DataRow row in table.Rows)
                 {
@@ -502,7 +502,7 @@ EXAMPLE:
                     }
                     catch (FormatException)
                     {
-                        break;
+                        continue;
                     }
                 }
                 // Decompressing marked the rows Modified; they stand as read, so an import can
@@ -704,7 +704,10 @@ EXAMPLE:
             // storing DS
             using (new TimerMessage("Storing to DB"))
             {
-                StoreDS(dsTables);
+                if (!StoreDS(dsTables))
+                {
+                    return 1;
+                }
             }
 
             ShowMessage(ImportSuccessFmt, rowsInserted, rowsUpdated, rowsDeleted);
@@ -972,10 +975,21 @@ EXAMPLE:
         /// <returns>array of view definitions</returns>
         string[] GetDefinitions()
         {
-            // Layout is read as stored, without the DecompressText step that LoadDS applies.
+            // Layouts are decompressed as LoadDS does; one that is not compressed stays as stored.
             const string sql = @"SELECT Layout FROM GridView ";
             DbCommand cmd = LoaderDataSetTableAdapterFactory.CreateCommand(_connectionString, sql, _db);
-            return ExecuteQuery(cmd, 0);
+            string[] definitions = ExecuteQuery(cmd, 0);
+            for (int i = 0; i < definitions.Length; i++)
+            {
+                try
+                {
+                    definitions[i] = StringUtility.DecompressText(definitions[i]);
+                }
+                catch (FormatException)
+                {
+                }
+            }
+            return definitions;
         }
 
 

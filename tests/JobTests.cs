@@ -60,13 +60,14 @@ namespace BrariVan.Tool.GridViewLoaderTool.Tests
         {
             _db.AddView("Incidents", "Open", "System", StringUtility.CompressText(BigLayout));
             _db.AddView("Incidents", "Closed", "User", "<plain/>");
+            _db.AddView("Tasks", "All", "User", StringUtility.CompressText("<after plain/>"));
 
             Assert.Equal(0, _db.Run(out _output, Args("/file:views.xml /out")));
 
-            Assert.Contains("Export finished: 2 rows exported to views.xml", _output);
+            Assert.Contains("Export finished: 3 rows exported to views.xml", _output);
             XmlDocument doc = new XmlDocument();
             doc.Load(Path.Combine(_db.Folder, "views.xml"));
-            Assert.Equal(new[] { BigLayout, "<plain/>" }, doc.SelectNodes("/LoaderDataSet/GridView/Layout").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal(new[] { BigLayout, "<plain/>", "<after plain/>" }, doc.SelectNodes("/LoaderDataSet/GridView/Layout").Cast<XmlNode>().Select(n => n.InnerText));
         }
 
         [Fact]
@@ -117,6 +118,18 @@ namespace BrariVan.Tool.GridViewLoaderTool.Tests
         }
 
         [Fact]
+        public void ImportThatTheDatabaseRefusesIsAnError()
+        {
+            _db.Execute("CREATE UNIQUE INDEX GridViewKey ON GridView (GridKey, GridViewName)");
+            WriteFile("in.xml", new[] { "Tasks", "Mine", "User", "a" }, new[] { "Tasks", "Mine", "User", "b" });
+
+            Assert.Equal(1, _db.Run(out _output, Args("/file:in.xml /in")));
+
+            Assert.Contains("ERROR: Exception caught when saving DS to DB: ", _output);
+            Assert.DoesNotContain("Import finished", _output);
+        }
+
+        [Fact]
         public void ImportOfAMissingFileIsAnError()
         {
             Assert.Equal(1, _db.Run(out _output, Args("/file:none.xml /in")));
@@ -148,7 +161,7 @@ namespace BrariVan.Tool.GridViewLoaderTool.Tests
 
             Assert.Equal(0, _db.Run(out _output, Args("/validate"), exe));
 
-            Assert.StartsWith("Incident.Priority\nTask.Due\nTotal: 2\n", _output);
+            Assert.StartsWith("Incident.Compressed\nIncident.Priority\nTask.Due\nTotal: 3\n", _output);
         }
 
         [Fact]
