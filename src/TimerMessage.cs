@@ -47,16 +47,16 @@ namespace BrariVan.Tool.GridViewLoaderTool
 		/// </summary>
 		public void Dispose()
 		{
-			// Ticks are 100 ns, so dividing by 10000 gives milliseconds: 25,000,000 ticks print
-			// 2500 ms. DateTime.Now is wall-clock time, so clock changes skew the figure.
+			// Ticks are 100 ns, so 25,000,000 ticks print 2500 ms. DateTime.Now is wall-clock
+			// time, so clock changes skew the figure.
 			long delta = DateTime.Now.Ticks - _ticks;
             if (_messageAfter)
             {
-                Console.WriteLine(_msg + ": spent {0} ms", delta / 10000);
+                Console.WriteLine(_msg + ": spent {0} ms", delta / TimeSpan.TicksPerMillisecond);
             }
             else
             {
-                Console.WriteLine(" spent {0} ms", delta / 10000);
+                Console.WriteLine(" spent {0} ms", delta / TimeSpan.TicksPerMillisecond);
             }
 		}
 
