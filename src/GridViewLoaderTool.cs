@@ -414,7 +414,7 @@ EXAMPLE:
             // Each message reopens and appends to the log file. If a write fails, that message
             // alone goes to the console and the next one tries the file again. Only the file path
             // needs the explicit "\r\n"; the console path uses WriteLine.
-            bool ok = false; ;
+            bool ok = false;
             if (!IsEmpty(_logFileName))
             {
                 try
@@ -632,7 +632,7 @@ EXAMPLE:
                 {
                     dsFile.ReadXml(_fileName);
                 }
-                using (TimerMessage tmsg = new TimerMessage("Merging data"))
+                using (new TimerMessage("Merging data"))
                 {
                     LoaderDataSet.GridViewDataTable newTable = dsFile.GridView;
                     // start merging data and deleting obsolete
