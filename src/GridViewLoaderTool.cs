@@ -894,17 +894,17 @@ EXAMPLE:
             // Each section must exist and yield a Hashtable, such as one from
             // DictionarySectionHandler. A missing section gives null and the loop throws. Keys
             // differing only in case make Add throw.
-            Hashtable ignoredColumns = (Hashtable)ConfigurationManager.GetSection(sSectionName);
-            Dictionary<string, string> ignoredColumnsDic = new Dictionary<string, string>();
-            foreach (string key in ignoredColumns.Keys)
+            Hashtable section = (Hashtable)ConfigurationManager.GetSection(sSectionName);
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            foreach (string key in section.Keys)
             {
-                ignoredColumnsDic.Add(key.ToLower(), (string)ignoredColumns[key]);
+                dictionary.Add(key.ToLower(), (string)section[key]);
             }
-            return ignoredColumnsDic;
+            return dictionary;
         }
 
         /// <summary>
-        /// Returns a dictionary of ignored tables
+        /// Returns a dictionary of ignored tables or columns
         /// </summary>
         /// <returns></returns>
         Dictionary<string, string> LoadIgnores(string sSectionName)
@@ -1036,10 +1036,10 @@ EXAMPLE:
                 {
                     if (!reader.IsDBNull(resultIndex))
                     {
-                        string definition = reader.GetString(resultIndex);
-                        if (!string.IsNullOrEmpty(definition))
+                        string record = reader.GetString(resultIndex);
+                        if (!string.IsNullOrEmpty(record))
                         {
-                            records.Add(definition);
+                            records.Add(record);
                         }
                     }
                 }
