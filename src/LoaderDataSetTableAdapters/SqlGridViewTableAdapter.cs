@@ -72,7 +72,7 @@ namespace BrariVan.Tool.GridViewLoaderTool.LoaderDataSetTableAdapters
         {
             foreach (SqlParameter parameter in command.Parameters)
             {
-                parameter.Value = row[parameter.SourceColumn, row.HasVersion(parameter.SourceVersion) ? parameter.SourceVersion : DataRowVersion.Default];
+                parameter.Value = row[parameter.SourceColumn, parameter.SourceVersion];
             }
             command.Connection.Open();
             try
