@@ -418,24 +418,19 @@ class Session
             reader.GetValues(row);
             rows.Add(row);
         }
-        // Column types: b bit, i int, l bigint, f float, s nvarchar(max).
+        // Column types: b bit, i int, s nvarchar(max) for the rest.
         char[] kinds = new char[count];
         w.Write((byte)0x81);
         w.Write((ushort)count);
         for (int i = 0; i < count; i++)
         {
-            string d = declared[i];
-            object sample = rows.Find(r => !(r[i] is DBNull)) is object[] r0 ? r0[i] : null;
-            kinds[i] = d.Contains("bit") ? 'b' : d.Contains("bigint") ? 'l' : d.Contains("int") ? 'i' : d.Contains("real") || d.Contains("float") || d.Contains("double") ? 'f'
-                : d.Contains("char") || d.Contains("text") ? 's' : sample is long ? 'l' : sample is double ? 'f' : 's';
+            kinds[i] = declared[i].Contains("bit") ? 'b' : declared[i].Contains("int") ? 'i' : 's';
             w.Write(0);
             w.Write((ushort)0x0001);
             switch (kinds[i])
             {
                 case 'b': w.Write(new byte[] { 0x68, 1 }); break;
                 case 'i': w.Write(new byte[] { 0x26, 4 }); break;
-                case 'l': w.Write(new byte[] { 0x26, 8 }); break;
-                case 'f': w.Write(new byte[] { 0x6D, 8 }); break;
                 default: w.Write(new byte[] { 0xE7, 0xFF, 0xFF }); w.Write(Collation); break;
             }
             WriteBVarChar(w, reader.GetName(i));
@@ -471,16 +466,10 @@ class Session
                     w.Write((byte)1);
                     w.Write((byte)(Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0 ? 1 : 0));
                 }
-                else if (kinds[i] == 'i')
+                else
                 {
                     w.Write((byte)4);
                     w.Write(Convert.ToInt32(value, CultureInfo.InvariantCulture));
-                }
-                else
-                {
-                    w.Write((byte)8);
-                    if (kinds[i] == 'l') w.Write(Convert.ToInt64(value, CultureInfo.InvariantCulture));
-                    else w.Write(Convert.ToDouble(value, CultureInfo.InvariantCulture));
                 }
             }
         }
